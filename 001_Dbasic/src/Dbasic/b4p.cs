@@ -78,6 +78,8 @@ public class b4p
   private CEnhancedMenu _menutrace = null;
   private CEnhancedMenu _menua2dp = null;
   private CEnhancedMenu _menuabout = null;
+  private CEnhancedMenu _menuregister = null;
+  private CEnhancedMenu _menuexit = null;
   private Common.Crypto _crypto = null;
   private FormLib.FormLib _fl = null;
   private Platform.Platform _pl = null;
@@ -144,12 +146,12 @@ public class b4p
     b4pdir = System.IO.Path.GetDirectoryName(
     System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
     cPPC = "true";
-    if (b4pdir.StartsWith("file:\\"))
+    if (b4pdir.StartsWith("file:"))
     {
-      // The assembly CodeBase starts with the 6-character prefix "file:\", which is stripped to
-      // leave a plain directory path. cPPC becomes "false" only when that prefix is present and
-      // the OS is not Windows CE.
-      b4pdir = b4pdir.Remove(0,6);
+      // The assembly CodeBase starts with the prefix "file:\" (Windows) or "file:" before a
+      // rooted "/" path (Mono), which is stripped to leave a plain directory path. cPPC becomes
+      // "false" only when that prefix is present and the OS is not Windows CE.
+      b4pdir = b4pdir.Remove(0, b4pdir.StartsWith("file:\\") ? 6 : 5);
     if (System.Environment.OSVersion.Platform != System.PlatformID.WinCE)
       cPPC = "false";
     }
@@ -347,7 +349,7 @@ public class b4p
     private string _menuregister_click()
     {
     try {
-      if (cPPC == "")
+      if (cPPC == "true")
         _licenceopenfileppc();
       else
         _licenceopenfile();
@@ -1399,6 +1401,24 @@ public class b4p
     _menuabout.AddToObject("_menu");
     _menuabout.AddEvents();
     htControls.Add("_menuabout", _menuabout);
+
+    _menuregister = new CEnhancedMenu(this);
+    _menuregister.name = "_menuregister";
+    _menuregister.Text = "Register";
+    _menuregister.Enabled = true;
+    _menuregister.Checked = false;
+    _menuregister.AddToObject("_menu");
+    _menuregister.AddEvents();
+    htControls.Add("_menuregister", _menuregister);
+
+    _menuexit = new CEnhancedMenu(this);
+    _menuexit.name = "_menuexit";
+    _menuexit.Text = "Exit";
+    _menuexit.Enabled = true;
+    _menuexit.Checked = false;
+    _menuexit.AddToObject("_menu");
+    _menuexit.AddEvents();
+    htControls.Add("_menuexit", _menuexit);
     }
 
     /// <summary>
