@@ -30,12 +30,17 @@ namespace Tests
 
     /// <summary>The texts of the dialogs that the steps answered.</summary>
     public static readonly List<string> Dialogs = new List<string>();
+    private static string failure;
+    private static int actionsNotStarted;
 
-    public static void Run(params Step[] steps)
+    /// <summary>Runs the steps; true when the program closed by itself, not by the driver.</summary>
+    public static bool Run(params Step[] steps)
     {
       Dialogs.Clear();
+      failure = null;
+      actionsNotStarted = 0;
       int next = 0;
-      string failure = null;
+      bool closedByDriver = false;
       DateTime since = DateTime.Now;
       Timer timer = new Timer();
       timer.Interval = 50;
@@ -47,19 +52,20 @@ namespace Tests
           failure = "step " + next + " waited in vain" + (dialog == null ? "" : ", dialog: " + TextOf(dialog));
         if (failure != null || next == steps.Length)
         {
-          if (dialog != null) dialog.DialogResult = DialogResult.No; else if (form != null) form.Close();
+          if (dialog != null) dialog.DialogResult = DialogResult.No;
+          else if (form != null) { closedByDriver = true; form.Close(); }
           return;
         }
-        if (form == null) return;
-        int mine = next++;
+        if (form == null || actionsNotStarted > 0) return;
         try
         {
-          if (steps[mine](form.main)) since = DateTime.Now;
-          else if (next == mine + 1) next = mine;
+          if (!steps[next](form.main)) return;
+          next++;
+          since = DateTime.Now;
         }
         catch (Exception e)
         {
-          failure = "step " + mine + ": " + e;
+          failure = "step " + next + ": " + e;
         }
       };
       timer.Enabled = true;
@@ -73,11 +79,30 @@ namespace Tests
       }
       Assert.True(failure == null, failure);
       Assert.True(next == steps.Length, "the program closed before step " + next);
+      return !closedByDriver;
     }
 
+    /// <summary>
+    /// Starts the action from a timer of its own, since it may wait in a dialog; the next step
+    /// waits until it has started.
+    /// </summary>
     public static Step Do(Action<b4p> action)
     {
-      return p => { action(p); return true; };
+      return p =>
+      {
+        actionsNotStarted++;
+        Timer once = new Timer();
+        once.Interval = 1;
+        once.Tick += delegate
+        {
+          once.Dispose();
+          actionsNotStarted--;
+          try { action(p); }
+          catch (Exception e) { failure = e.ToString(); }
+        };
+        once.Enabled = true;
+        return true;
+      };
     }
 
     public static Step Click(string menu)
