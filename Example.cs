@@ -20,7 +20,7 @@ class Example
     {
       Console.WriteLine("headset connected: " + platform.HeadsetControl + ", A2DP capable: " + platform.A2DPCapable);
       for (uint i = 0; i < platform.WaveOutNumDevs; i++)
-        Console.WriteLine("wave-out " + i + ": " + platform.WaveOutDevName(i).TrimEnd('\0'));
+        Console.WriteLine("wave-out " + i + ": " + platform.WaveOutDevName(i));
     }
   }
 }

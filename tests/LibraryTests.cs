@@ -83,7 +83,8 @@ namespace Tests
       using (Platform.Platform platform = new Platform.Platform())
       {
         Assert.Equal(2, platform.WaveOutNumDevs);
-        Assert.Equal("Platform Advanced Audio Output", platform.WaveOutDevName(1).TrimEnd('\0'));
+        Assert.Equal("Audio Output", platform.WaveOutDevName(0));
+        Assert.Equal("Platform Advanced Audio Output", platform.WaveOutDevName(1));
         string name = "none";
         Assert.NotEqual(0, platform.GetDeviceName(2, ref name));
         Assert.Equal("none", name);

@@ -75,22 +75,20 @@ namespace Platform
 
  public UInt32 dwSupport
  {
- // Reads only two bytes at offset 80, so any upper 16 bits of the dword stay zero in the result.
- get{ return BitConverter.ToUInt16(m_data,80);}
+ get{ return BitConverter.ToUInt32(m_data,80);}
  }
 
  public string szPname
  {
  get {
  // The name is 32 UTF-16 characters from offset 8, ending at offset 72 where dwFormats starts.
- // Characters after the terminator stay in the string as '\0', so the full 32-char value is
- // returned.
+ // Only the characters before the terminator are returned.
  Char[] ch=new Char[32];
  
  for (int i=0;i<32;i++)
  ch[i]=(char)BitConverter.ToUInt16(m_data,i*2+8);
 
- return new string(ch);
+ return new string(ch).Split('\0')[0];
  }
  }
  /// <summary>
@@ -206,13 +204,14 @@ namespace Platform
 
 
  /// <summary>
- /// Closes only handles that were actually obtained. The handle is not reset to zero afterwards, so
- /// a second call closes it again.
+ /// Closes only handles that were actually obtained, and resets the handle to zero, so a second
+ /// call does not close it again.
  /// </summary>
  public void Dispose()
  {
  if (agDevice!=IntPtr.Zero)
  CloseHandle(agDevice);
+ agDevice=IntPtr.Zero;
  if (a2dp!=null)
  a2dp.Dispose();
  if (handsfreeaudio!=null)
@@ -222,10 +221,11 @@ namespace Platform
  }
  public Platform()
  {
- // Creation disposition 3 opens an existing device only, with no access or sharing flags. agDevice
- // is tested against IntPtr.Zero elsewhere, and later calls are skipped only when it holds that
- // value.
+ // Creation disposition 3 opens an existing device only, with no access or sharing flags. A failed
+ // open (INVALID_HANDLE_VALUE) is kept as IntPtr.Zero, the value that later calls test to skip.
  agDevice=CreateFile("BAG0:",0,0,0,3,0,0);
+ if (agDevice==new IntPtr(-1))
+ agDevice=IntPtr.Zero;
  Init();
  }
 
@@ -282,8 +282,7 @@ namespace Platform
  {
  if (GetDeviceName(i,ref st)==0)
  {
- // Exact, ordinal-sensitive match against the full name, so the trailing '\0' padding from szPname
- // takes part in the comparison. The first matching device id wins.
+ // Exact match against the name up to its terminator. The first matching device id wins.
  if (st.CompareTo("Platform Advanced Audio Output")==0)
  {
  return (int)i;
