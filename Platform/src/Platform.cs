@@ -139,7 +139,7 @@ namespace Platform
 
  
  private object[] evObj_A2DPConnected;
- private object[] evObj_A2DPDisonnected;
+ private object[] evObj_A2DPDisconnected;
  private object[] evObj_HandsFreeAudioEnabled;
  private object[] evObj_HandsFreeAudioDisabled;
  private object[] evObj_HandsFreeControlEnabled;
@@ -318,7 +318,7 @@ namespace Platform
  A2dpConnected(evObj_A2DPConnected,null);
  else
  if (!SystemState.BluetoothStateA2DPConnected &&(A2dpDisconnected!=null))
- A2dpDisconnected(evObj_A2DPDisonnected,null);
+ A2dpDisconnected(evObj_A2DPDisconnected,null);
  }
 
  private void handsfreeaudio_Changed(object sender, ChangeEventArgs args)
@@ -350,7 +350,7 @@ namespace Platform
 
  
  evObj_A2DPConnected=new object[]{this,"A2dpConnected"};
- evObj_A2DPDisonnected=new object[]{this,"A2dpDisconnected"};
+ evObj_A2DPDisconnected=new object[]{this,"A2dpDisconnected"};
  evObj_HandsFreeAudioEnabled=new object[]{this,"HandsFreeAudioEnabled"};
  evObj_HandsFreeAudioDisabled=new object[]{this,"HandsFreeAudioDisabled"};
  evObj_HandsFreeControlEnabled=new object[]{this,"HandsFreeControlEnabled"};
