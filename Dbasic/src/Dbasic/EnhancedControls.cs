@@ -21,9 +21,9 @@ namespace Dbasic.EnhancedControls
   {
     private readonly b4p main;
     /// <summary>
-    /// The names of the objects that raise events through MetapelEruim, by object
+    /// The names of the objects that raise events through HandleLibraryEvent, by object
     /// </summary>
-    public Hashtable htShemotAzamim = new Hashtable();
+    public Hashtable htObjectNames = new Hashtable();
     private readonly Hashtable htRunTimeEvents = new Hashtable();
 
     public CEnhancedObject(b4p main)
@@ -50,10 +50,10 @@ namespace Dbasic.EnhancedControls
     /// <summary>
     /// Handles the events of library objects, whose sender is {object, "EventName"}
     /// </summary>
-    public void MetapelEruim(object sender, EventArgs e)
+    public void HandleLibraryEvent(object sender, EventArgs e)
     {
       object[] ev = (object[])sender;
-      RaiseEvent((string)htShemotAzamim[ev[0]], (string)ev[1]);
+      RaiseEvent((string)htObjectNames[ev[0]], (string)ev[1]);
     }
 
     /// <summary>

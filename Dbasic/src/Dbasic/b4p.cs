@@ -187,10 +187,10 @@ public class b4p
     /// <summary>
     /// Compares 2 strings, an empty string and "0" are treated as equal
     /// </summary>
-    /// <param name="rSide"></param>
     /// <param name="lSide"></param>
+    /// <param name="rSide"></param>
     /// <returns></returns>
-    public bool CompareEqual(string rSide,string lSide)
+    public bool CompareEqual(string lSide,string rSide)
       {
       // "" and "0" count as equal because unset values start as "" and numeric settings as "0".
       // For example, CompareEqual("", "0") is true.
@@ -209,16 +209,16 @@ public class b4p
     Cursor.Current = Cursors.Default;
     // Once quitting has started, further errors are not shown.
     if ( quitFlag == true ) return true;
-    ArrayList tdArray = new ArrayList();
+    ArrayList pausedTimers = new ArrayList();
     // Running timers are paused while the dialog is open, so ticks do not stack more error boxes.
     // Only the timers paused here are restarted on Continue.
     foreach ( DictionaryEntry de in htControls)
     {
-    object obdj = de.Value;
-    if ( obdj is System.Windows.Forms.Timer && ((System.Windows.Forms.Timer)obdj).Enabled )
+    object obj = de.Value;
+    if ( obj is System.Windows.Forms.Timer && ((System.Windows.Forms.Timer)obj).Enabled )
       {
-      ((System.Windows.Forms.Timer)obdj).Enabled = false;
-      tdArray.Add(obdj);
+      ((System.Windows.Forms.Timer)obj).Enabled = false;
+      pausedTimers.Add(obj);
       }
     }
     if ( System.Windows.Forms.MessageBox.Show("An error occurred on sub " + subName + ".\r\n\r\n" + ex.Message + "\r\nContinue?" , "Basic4ppc" , System.Windows.Forms.MessageBoxButtons.YesNo , System.Windows.Forms.MessageBoxIcon.Error , System.Windows.Forms.MessageBoxDefaultButton.Button1) == DialogResult.No)
@@ -228,9 +228,9 @@ public class b4p
       return true;
       }
 
-    foreach ( System.Windows.Forms.Timer td in tdArray )
+    foreach ( System.Windows.Forms.Timer timer in pausedTimers )
     {
-    td.Enabled = true;
+    timer.Enabled = true;
     }
     return false;
     }
@@ -243,8 +243,8 @@ public class b4p
     // quitFlag is set first, so errors raised while disposing are swallowed by ShowError.
     quitFlag = true;
     shownForm = null;
-    if ( CEnhancedObject.htShemotAzamim != null )
-      CEnhancedObject.htShemotAzamim.Clear();
+    if ( CEnhancedObject.htObjectNames != null )
+      CEnhancedObject.htObjectNames.Clear();
     foreach ( DictionaryEntry de in htStreams)
       {
       ((IStream)de.Value).Close();
@@ -422,30 +422,30 @@ public class b4p
       htControls.Remove("_pl");
       _pl = new Platform.Platform();
       htControls.Add("_pl", _pl);
-      if (!CEnhancedObject.htShemotAzamim.Contains(_pl)) CEnhancedObject.htShemotAzamim.Add(_pl, "_pl");
-      // All platform events go to one dispatcher. It looks up the object's name in htShemotAzamim,
+      if (!CEnhancedObject.htObjectNames.Contains(_pl)) CEnhancedObject.htObjectNames.Add(_pl, "_pl");
+      // All platform events go to one dispatcher. It looks up the object's name in htObjectNames,
       // which is why each object is registered there first.
-      _pl.HandsFreeAudioDisabled += new EventHandler(CEnhancedObject.MetapelEruim);
-      _pl.HandsFreeAudioEnabled += new EventHandler(CEnhancedObject.MetapelEruim);
-      _pl.A2dpDisconnected += new EventHandler(CEnhancedObject.MetapelEruim);
-      _pl.A2dpConnected += new EventHandler(CEnhancedObject.MetapelEruim);
-      _pl.HandsFreeControlEnabled += new EventHandler(CEnhancedObject.MetapelEruim);
-      _pl.HandsFreeControlDisabled += new EventHandler(CEnhancedObject.MetapelEruim);
+      _pl.HandsFreeAudioDisabled += new EventHandler(CEnhancedObject.HandleLibraryEvent);
+      _pl.HandsFreeAudioEnabled += new EventHandler(CEnhancedObject.HandleLibraryEvent);
+      _pl.A2dpDisconnected += new EventHandler(CEnhancedObject.HandleLibraryEvent);
+      _pl.A2dpConnected += new EventHandler(CEnhancedObject.HandleLibraryEvent);
+      _pl.HandsFreeControlEnabled += new EventHandler(CEnhancedObject.HandleLibraryEvent);
+      _pl.HandsFreeControlDisabled += new EventHandler(CEnhancedObject.HandleLibraryEvent);
 
       htControls.Remove("_reg");
       _reg = new Registry.Registry();
       htControls.Add("_reg", _reg);
-      if (!CEnhancedObject.htShemotAzamim.Contains(_reg)) CEnhancedObject.htShemotAzamim.Add(_reg, "_reg");
+      if (!CEnhancedObject.htObjectNames.Contains(_reg)) CEnhancedObject.htObjectNames.Add(_reg, "_reg");
 
       htControls.Remove("_bit");
       _bit = new Bitwise.Bitwise();
       htControls.Add("_bit", _bit);
-      if (!CEnhancedObject.htShemotAzamim.Contains(_bit)) CEnhancedObject.htShemotAzamim.Add(_bit, "_bit");
+      if (!CEnhancedObject.htObjectNames.Contains(_bit)) CEnhancedObject.htObjectNames.Add(_bit, "_bit");
 
       htControls.Remove("_crypto");
       _crypto = new Common.Crypto();
       htControls.Add("_crypto", _crypto);
-      if (!CEnhancedObject.htShemotAzamim.Contains(_crypto)) CEnhancedObject.htShemotAzamim.Add(_crypto, "_crypto");
+      if (!CEnhancedObject.htObjectNames.Contains(_crypto)) CEnhancedObject.htObjectNames.Add(_crypto, "_crypto");
 
       // These formats replace the constructor defaults, and every later trace line and expiry
       // message uses them.
@@ -456,7 +456,7 @@ public class b4p
       htControls.Remove("_fl");
       _fl = new FormLib.FormLib((System.Windows.Forms.Form)(object)CEnhancedObject.GetControlStringOrRef("FormMain"), this);
       htControls.Add("_fl", _fl);
-      if (!CEnhancedObject.htShemotAzamim.Contains(_fl)) CEnhancedObject.htShemotAzamim.Add(_fl, "_fl");
+      if (!CEnhancedObject.htObjectNames.Contains(_fl)) CEnhancedObject.htObjectNames.Add(_fl, "_fl");
       _fl.MinimizeBox = true;
       inputPanel.Enabled = false;
 
