@@ -454,7 +454,7 @@ public class b4p
       _formmain.show();
 
       htControls.Remove("_fl");
-      _fl = new FormLib.FormLib((System.Windows.Forms.Form)(object)CEnhancedObject.GetControlStringOrRef("FormMain"), this);
+      _fl = new FormLib.FormLib((System.Windows.Forms.Form)CEnhancedObject.GetControlStringOrRef("FormMain"), this);
       htControls.Add("_fl", _fl);
       if (!CEnhancedObject.htObjectNames.Contains(_fl)) CEnhancedObject.htObjectNames.Add(_fl, "_fl");
       _fl.MinimizeBox = true;
@@ -589,8 +589,8 @@ public class b4p
     try {
       if (!CompareEqual(var_trace, "0"))
       {
-        var_line = new DateTime((long)(double)DateTime.Now.Ticks).ToString(dateFormat, cul) + ":"
-          + new DateTime((long)(double)DateTime.Now.Ticks).ToString(timeFormat, cul) + ":"
+        var_line = DateTime.Now.ToString(dateFormat, cul) + ":"
+          + DateTime.Now.ToString(timeFormat, cul) + ":"
           + DateTime.Now.Ticks.ToString(cul) + ":END OF TRACE";
         ((StreamWriter)htStreams["tracefd"]).WriteLine(var_line);
         if (htStreams.Contains("tracefd"))
@@ -798,8 +798,8 @@ public class b4p
         htStreams.Add("tracefd", new CStreamWriter(Path.Combine(b4pdir, var_tracefilename), false, Encoding.ASCII));
         // Each trace line is date:time:raw ticks:text. The raw ticks keep sub-second order that
         // HH:mm:ss cannot show.
-        var_line = new DateTime((long)(double)DateTime.Now.Ticks).ToString(dateFormat, cul) + ":"
-          + new DateTime((long)(double)DateTime.Now.Ticks).ToString(timeFormat, cul) + ":"
+        var_line = DateTime.Now.ToString(dateFormat, cul) + ":"
+          + DateTime.Now.ToString(timeFormat, cul) + ":"
           + DateTime.Now.Ticks.ToString(cul) + ":START OF TRACE";
         ((StreamWriter)htStreams["tracefd"]).WriteLine(var_line);
         // This is set to 1 because the START OF TRACE line counts toward var_tracefilemaxsize.
@@ -847,8 +847,8 @@ public class b4p
             var_tracefilemaxsize = (ToNumber(var_tracefilemaxsize) * 2d).ToString(cul);
           }
         }
-        var_text = new DateTime((long)(double)DateTime.Now.Ticks).ToString(dateFormat, cul) + ":"
-          + new DateTime((long)(double)DateTime.Now.Ticks).ToString(timeFormat, cul) + ":"
+        var_text = DateTime.Now.ToString(dateFormat, cul) + ":"
+          + DateTime.Now.ToString(timeFormat, cul) + ":"
           + DateTime.Now.Ticks.ToString(cul) + ":" + var_line;
         ((StreamWriter)htStreams["tracefd"]).WriteLine(var_text);
       }
