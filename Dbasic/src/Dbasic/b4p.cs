@@ -1253,7 +1253,7 @@ public class b4p
     _formmain = new CEnhancedForm(this);
     _formmain.name = "_formmain";
     _formmain.Text = "Bt Music";
-    _formmain.BackColor = Color.FromArgb(-1);
+    _formmain.BackColor = Color.White;
     _formmain.graphics.FillRectangle(new SolidBrush(_formmain.BackColor), 0, 0, _formmain.Width, _formmain.Height);
     _formmain.AddEvents();
     htControls.Add("_formmain", _formmain);
@@ -1275,8 +1275,8 @@ public class b4p
     _a2dpstatuslabel.Width = 210;
     _a2dpstatuslabel.Height = 20;
     _a2dpstatuslabel.Text = "A2DP: ";
-    _a2dpstatuslabel.BackColor = Color.FromArgb(-1);
-    _a2dpstatuslabel.ForeColor = Color.FromArgb(-16777216);
+    _a2dpstatuslabel.BackColor = Color.White;
+    _a2dpstatuslabel.ForeColor = Color.Black;
     _a2dpstatuslabel.Enabled = true;
     _a2dpstatuslabel.Visible = true;
     _a2dpstatuslabel.Font = new Font(_a2dpstatuslabel.Font.Name, 9f, _a2dpstatuslabel.Font.Style);
@@ -1304,8 +1304,8 @@ public class b4p
     _headsetaudiostatuslabel.Width = 210;
     _headsetaudiostatuslabel.Height = 20;
     _headsetaudiostatuslabel.Text = "Headset audio:";
-    _headsetaudiostatuslabel.BackColor = Color.FromArgb(-1);
-    _headsetaudiostatuslabel.ForeColor = Color.FromArgb(-16777216);
+    _headsetaudiostatuslabel.BackColor = Color.White;
+    _headsetaudiostatuslabel.ForeColor = Color.Black;
     _headsetaudiostatuslabel.Enabled = true;
     _headsetaudiostatuslabel.Visible = true;
     _headsetaudiostatuslabel.Font = new Font(_headsetaudiostatuslabel.Font.Name, 9f, _headsetaudiostatuslabel.Font.Style);
@@ -1319,8 +1319,8 @@ public class b4p
     _headsetstatuslabel.Width = 210;
     _headsetstatuslabel.Height = 20;
     _headsetstatuslabel.Text = "Headset:";
-    _headsetstatuslabel.BackColor = Color.FromArgb(-1);
-    _headsetstatuslabel.ForeColor = Color.FromArgb(-16777216);
+    _headsetstatuslabel.BackColor = Color.White;
+    _headsetstatuslabel.ForeColor = Color.Black;
     _headsetstatuslabel.Enabled = true;
     _headsetstatuslabel.Visible = true;
     _headsetstatuslabel.Font = new Font(_headsetstatuslabel.Font.Name, 9f, _headsetstatuslabel.Font.Style);
@@ -1333,7 +1333,7 @@ public class b4p
     _image.Top = 10;
     _image.Width = 64;
     _image.Height = 64;
-    _image.BackColor = Color.FromArgb(-657956);
+    _image.BackColor = Color.Beige;
     _image.Enabled = true;
     _image.Visible = true;
     _image.MyImageMode = "cCenterImage";
@@ -1349,8 +1349,8 @@ public class b4p
     _agstatuslabel.Width = 160;
     _agstatuslabel.Height = 20;
     _agstatuslabel.Text = "Status: ";
-    _agstatuslabel.BackColor = Color.FromArgb(-1);
-    _agstatuslabel.ForeColor = Color.FromArgb(-16777216);
+    _agstatuslabel.BackColor = Color.White;
+    _agstatuslabel.ForeColor = Color.Black;
     _agstatuslabel.Enabled = true;
     _agstatuslabel.Visible = true;
     _agstatuslabel.Font = new Font(_agstatuslabel.Font.Name, 9f, _agstatuslabel.Font.Style);
